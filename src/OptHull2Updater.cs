@@ -20,11 +20,11 @@ static class OptHull2Updater
 {
     const string Product = "OptHull2";
     const string RepositoryName = "OptHull2-Release";
-    const string Repository = "https://github.com/" + "evlanor" + "/" + RepositoryName;
-    const string LatestRelease = "https://api.github.com/repos/" + "evlanor" + "/" + RepositoryName + "/releases/latest";
+    const string Repository = "https://github.com/evlanor/" + RepositoryName;
+    const string LatestRelease = "https://api.github.com/repos/evlanor/" + RepositoryName + "/releases/latest";
     const string RegistryPath = @"SOFTWARE\FENTATOR\" + Product;
-    const string WorkerMutex = @"Global\" + "FENTATOR.OptHull2.UpdateWorker";
-    const string InstallMutex = @"Global\" + "FENTATOR.OptHull2.UpdateInstall";
+    const string WorkerMutex = @"Global\FENTATOR.OptHull2.UpdateWorker";
+    const string InstallMutex = @"Global\FENTATOR.OptHull2.UpdateInstall";
     const int MaxAssetSize = 256 * 1024 * 1024;
     const int MaxMetadataSize = 1024 * 1024;
     static readonly string[] Applications = { Product, "OptProp2", "OptDuct2", "OptRudder2" };
