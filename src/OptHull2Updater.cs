@@ -495,11 +495,11 @@ static class OptHull2Updater
         if (!normalExit.WaitOne(0)) return;
         int code = WaitForIdleThenInstall(delegate
         {
-            string current = InstalledDirectory();
+            string registeredDirectory = InstalledDirectory();
             // Between download and install, the suite may have been moved or updated by another
             // path. The install is skipped (code 0) if the registered directory changed or the
             // installed build is already at least this version.
-            if (!string.Equals(current, directory, StringComparison.OrdinalIgnoreCase) ||
+            if (!string.Equals(registeredDirectory, directory, StringComparison.OrdinalIgnoreCase) ||
                 release.Version.CompareTo(InstalledVersion(Path.Combine(directory, Product + ".exe"))) <= 0) return 0;
             return Install(file, directory);
         });
